@@ -30,7 +30,7 @@ public static class ServiceInstaller
         }
 
         cfg.Save();
-        GrantUsersWrite("C:\\ProgramData\\Quavimex");
+        GrantUsersWrite(AgentConfig.DataDir);
 
         // Instala em estado DISPONÍVEL por padrão, senão o opt-in nasce bloqueado e ninguém
         // consegue jogar sem um segundo passo manual.
