@@ -56,7 +56,7 @@ public static class AgentLoop
                     break;
                 case "end":
                     Log.Info("broker encerrou a sessão");
-                    Session.RestoreAndSwitch(AgentState.Load().Transition!);
+                    Session.RestoreAndSwitch(AgentState.Load().Transition ?? "");
                     break;
             }
 

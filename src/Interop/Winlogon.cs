@@ -11,11 +11,8 @@ public static class Winlogon
     private const string KeyPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
 
     /// <summary>The string value, or null.</summary>
-    public static string? Get(string name)
-    {
-        using var key = Registry.LocalMachine.OpenSubKey(KeyPath);
-        return key?.GetValue(name) as string;
-    }
+    public static string? Get(string name) =>
+        Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + KeyPath, name, null) as string;
 
     /// <summary>Arms autologon for the user (AutoLogonCount only when given).</summary>
     public static void Arm(string user, string password, int? autoLogonCount = null)
@@ -48,6 +45,6 @@ public static class Winlogon
     }
 
     private static RegistryKey OpenWritable() =>
-        Registry.LocalMachine.OpenSubKey(KeyPath, writable: true)
+        RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(KeyPath, writable: true)
         ?? throw new InvalidOperationException($"HKLM\\{KeyPath} não encontrada");
 }
