@@ -74,7 +74,8 @@ public static class ServiceInstaller
     }
 
     /// <summary>
-    /// icacls /grant *S-1-5-32-545:(OI)(CI)M /T — libera escrita pro grupo Users na pasta.
+    /// icacls /grant *S-1-5-32-545:(OI)(CI)M /T — libera escrita pro grupo Users na pasta, menos no
+    /// agent.json (chave e broker), que fica só com SYSTEM e Administrators.
     /// Falha vai pra stderr mas não interrompe a instalação.
     /// </summary>
     private static void GrantUsersWrite(string dir)
@@ -90,6 +91,10 @@ public static class ServiceInstaller
             };
             using var p = Process.Start(psi);
             p?.WaitForExit(10000);
+            psi.Arguments = $"\"{AgentConfig.FilePath}\" /inheritance:r /remove:g *S-1-5-32-545 " +
+                            "/grant:r *S-1-5-18:F *S-1-5-32-544:F";
+            using var q = Process.Start(psi);
+            q?.WaitForExit(10000);
         }
         catch (Exception e)
         {

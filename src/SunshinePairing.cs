@@ -118,9 +118,9 @@ public static class SunshinePairing
 
     /// <summary>
     /// Reads `clients/list` (named_certs[] = paired clients) and posts each client whose perm
-    /// lacks any PermAll bit back with perm = PermAll. Retries a few times, since the new client
-    /// may not be listed yet right after the PIN is accepted. Gives up at once if the endpoint
-    /// answers 404 or 405.
+    /// lacks any PermAll bit back with perm = PermAll. Retries a few times until one is granted,
+    /// since the new client may not be listed yet right after the PIN is accepted. Gives up at once
+    /// if the endpoint answers 404 or 405.
     /// </summary>
     private static async Task GrantAllClientsAsync(HttpClient http, CancellationToken ct)
     {
@@ -141,7 +141,7 @@ public static class SunshinePairing
                     await Task.Delay(1500, ct); continue; // PIN not landed yet
                 }
 
-                bool anyMissing = false;
+                bool anyMissing = false, anyGranted = false;
                 foreach (var cert in certs.EnumerateArray())
                 {
                     var uuid = cert.TryGetProperty("uuid", out var u) ? u.GetString() : null;
@@ -153,7 +153,10 @@ public static class SunshinePairing
                     var up = await http.PostAsJsonAsync("/api/clients/update",
                         new { uuid, name = name ?? "", perm = PermAll }, ct);
                     if (up.IsSuccessStatusCode)
+                    {
+                        anyGranted = true;
                         Log.Info($"Apollo: permissão total concedida ao device '{name}' ({uuid})");
+                    }
                     else
                     {
                         anyMissing = true; // try again next pass
@@ -161,7 +164,7 @@ public static class SunshinePairing
                     }
                 }
 
-                if (!anyMissing) break; // every client already full → done
+                if (anyGranted && !anyMissing) break; // the new client got full permission → done
             }
             catch (OperationCanceledException) { break; }
             catch (Exception e) { Log.Warn($"Apollo: concedendo permissões (volta {attempt + 1}): {e.Message}"); }

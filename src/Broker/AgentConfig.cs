@@ -13,7 +13,7 @@ public sealed class AgentConfig
     public static readonly string DataDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quavimex");
 
-    private static readonly string FilePath = Path.Combine(DataDir, "agent.json");
+    public static readonly string FilePath = Path.Combine(DataDir, "agent.json");
 
     public string? ApiKey { get; set; }
     public string? BrokerUrl { get; set; }

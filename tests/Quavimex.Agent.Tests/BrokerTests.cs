@@ -60,10 +60,12 @@ public class BrokerTests : DataFolderTest
     public async Task SubmitPin_retries_while_refused_then_grants_full_permission_where_missing()
     {
         var refusals = 2;
+        var lists = 0;
         using var sunshine = new FakeHttp((path, _) => path switch
         {
             "/api/pin" => (200, $$"""{"status":{{(refusals-- > 0 ? "false" : "true")}}}"""),
-            "/api/clients/list" => (200, Clients(("new", 0), ("full", PermAll))),
+            // The new client is listed only from the second read on, after an older, full one.
+            "/api/clients/list" => (200, lists++ == 0 ? Clients(("full", PermAll)) : Clients(("new", 0), ("full", PermAll))),
             _ => (200, """{"status":true}"""),
         });
 
