@@ -13,7 +13,7 @@ public static class ServiceHost
 
     public static async Task<int> RunAsync()
     {
-        var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
+        var builder = Host.CreateApplicationBuilder();
         builder.Services.AddWindowsService(o => o.ServiceName = ServiceName);
         builder.Services.AddHostedService<AgentBackgroundService>();
 
@@ -21,7 +21,7 @@ public static class ServiceHost
         return 0;
     }
 
-    private sealed class AgentBackgroundService : Microsoft.Extensions.Hosting.BackgroundService
+    private sealed class AgentBackgroundService : BackgroundService
     {
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {

@@ -1,7 +1,5 @@
-using System;
 using Quavimex.Agent.Interop;
 using Quavimex.Agent.Transitions;
-using Microsoft.Win32;
 
 namespace Quavimex.Agent;
 
@@ -20,7 +18,7 @@ public static class Session
             throw new InvalidOperationException($"máquina em '{st.State}', não em 'Owner'. Rode 'restore' antes.");
 
         // Resolve early so a bad name fails fast (before any state/system change).
-        var transition = Transitions.Transition.Resolve(transitionName);
+        var transition = Transition.Resolve(transitionName);
 
         st.OwnerDefaultUser = Winlogon.Get("DefaultUserName");
         st.OwnerAutoAdminLogon = Winlogon.Get("AutoAdminLogon");
@@ -72,7 +70,7 @@ public static class Session
     {
         // Restore FIRST, then switch the session back.
         Restore(force: true);
-        Transitions.Transition.Resolve(transitionName).ToOwner();
+        Transition.Resolve(transitionName).ToOwner();
     }
 
     private static void Try(string what, Action action)
